@@ -6,14 +6,15 @@ namespace TelmeLix.Common
   public static class HashsetExtensions
   {
     /// <summary>
-    /// HashSet.Add already ignores duplicates; this only makes the check explicit.
+    /// HashSet.Add already ignores duplicates; this makes the check explicit, true when it added.
     /// </summary>
-    public static void AddIfNotIn<T>(this HashSet<T> set, T item)
+    public static bool AddIfNotIn<T>(this HashSet<T> set, T item)
     {
       if(!set.Contains(item))
       {
-        set.Add(item);
+        return set.Add(item);
       }
+      return false;
     }
   }
 }

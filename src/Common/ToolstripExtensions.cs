@@ -52,9 +52,10 @@ namespace TelmeLix.Common
             }
         }
 
-        private static readonly Action<ToolStrip, int> ScrollInternal = (Action<ToolStrip, int>)Delegate.CreateDelegate(
+        // Mono's ToolStrip has no ScrollInternal: the delegate is made only where the method exists.
+        private static readonly Action<ToolStrip, int> ScrollInternal = typeof(ToolStrip).GetMethod("ScrollInternal", BindingFlags.NonPublic | BindingFlags.Instance) is MethodInfo scrollInternal ? (Action<ToolStrip, int>)Delegate.CreateDelegate(
          typeof(Action<ToolStrip, int>),
-         typeof(ToolStrip).GetMethod("ScrollInternal", BindingFlags.NonPublic | BindingFlags.Instance));
+         scrollInternal) : null;
 
         public static void ScrolledIntoView(this ToolStrip toolStrip, ToolStripItem item)
         {
@@ -71,7 +72,7 @@ namespace TelmeLix.Common
             if (have != null && have.Visible)
             {
                 var d = htData[have];
-                ScrollInternal(have, d.ScrolledToItem.Bounds.Top);
+                ScrollInternal?.Invoke(have, d.ScrolledToItem.Bounds.Top);
             }
         }
 
@@ -151,7 +152,7 @@ namespace TelmeLix.Common
 
                 if (delta != 0)
                 {
-                    ScrollInternal(ts, delta);
+                    ScrollInternal?.Invoke(ts, delta);
                 }
             }
         }

@@ -48,6 +48,16 @@ namespace TelmeLix.VSTO
 
 		#endregion Properties 
 
+		public AppointmentWindow(AppointmentItem appointment, Inspector inspector) : base(inspector)
+		{
+			Appointment = appointment;
+			bars = inspector.CommandBars;
+			bars.OnUpdate += CommandBars_OnUpdate;
+			Appointment.PropertyChange += Appointment_PropertyChange;
+			Closing += AppointmentWindow_OnCloseRequested;
+			firstRequired = true;
+		}
+
 		public event EventHandler<RoomFinderChangedArgs> RoomFinderChanged;
 
 		#region Events

@@ -1,5 +1,7 @@
 using TelmeLix.Common;
 using TelmeLix.Extensions;
+using TelmeLix.Helpers;
+using TelmeLix.WinApi.Imports;
 using Microsoft.Office.Interop.Outlook;
 using System;
 using System.Diagnostics;
@@ -26,6 +28,18 @@ namespace TelmeLix.VSTO
         public InspectorEvents_10_Event InspectorEvents { get; }
 
         AutomationElement AutomationElement { get; set; }
+
+        public InspectorWindow(Inspector inspector)
+        {
+            Inspector = inspector;
+            InspectorEvents = inspector;
+            firstActivate = true;
+            InspectorEvents.Activate += Inspector_Activate;
+            InspectorEvents.Close += Inspector_Close;
+            AssignHandle(WindowApi.FindWindow("rctrl_renwnd32", inspector.Caption));
+            AutomationElement = AutomationElement.FromHandle(Handle);
+            Automation.AddAutomationEventHandler(WindowPattern.WindowOpenedEvent, AutomationElement, TreeScope.Subtree, Automation_WindowOpened);
+        }
 
         void Inspector_Activate()
         {
@@ -75,7 +89,7 @@ namespace TelmeLix.VSTO
             catch (Exception e)
             {
                 Trace.TraceError("ERROR: {0}", e.ToString());
-                Globals.ThisAddIn.LogEvent(e, ElmahHandler.Severity.Error).FireAndForget();
+                Globals.ThisAddIn.LogEvent(e, ElmahHandler.Severity.Error).ToBackground();
 
                 // Can't throw exception out of an appdomain loop, so just swallow it...
             }

@@ -6,6 +6,7 @@ using TelmeLix.WinApi.Imports;
 using System.Windows.Forms;
 using TelmeLix.Common;
 using TelmeLix.Extensions;
+using TelmeLix.Helpers;
 using Timer = System.Windows.Forms.Timer;
 
 namespace TelmeLix.VSTO
@@ -120,7 +121,7 @@ namespace TelmeLix.VSTO
 			catch (Exception ex)
 			{
 				Trace.TraceError("ERROR: {0}", ex.ToString());
-				Globals.ThisAddIn.LogEvent(ex, ElmahHandler.Severity.Error).FireAndForget();
+				Globals.ThisAddIn.LogEvent(ex, ElmahHandler.Severity.Error).ToBackground();
 			}
 			base.WndProc(ref m);
 		}
@@ -153,7 +154,7 @@ namespace TelmeLix.VSTO
 				catch (Exception ex)
 				{
 					Trace.TraceError("ERROR: {0}", ex.ToString());
-					Globals.ThisAddIn.LogEvent(ex, ElmahHandler.Severity.Error).FireAndForget();
+					Globals.ThisAddIn.LogEvent(ex, ElmahHandler.Severity.Error).ToBackground();
 				}
 				base.WndProc(ref m);
 			}
