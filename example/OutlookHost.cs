@@ -81,7 +81,10 @@ namespace TelmeLix.Example
 		public string ReportLog { get; set; }
 
 		readonly ConcurrentQueue<Tuple<string, Action<string>>> actions = new ConcurrentQueue<Tuple<string, Action<string>>>();
+		// Two timers: while an action holds a modal dialog open, its timer's tick is still running and
+		// Mono does not raise it again, so posted messages and new dialogs are looked after by the other.
 		readonly System.Windows.Forms.Timer pump = new System.Windows.Forms.Timer { Interval = 20 };
+		readonly System.Windows.Forms.Timer actionTimer = new System.Windows.Forms.Timer { Interval = 20 };
 		readonly HashSet<Form> knownForms = new HashSet<Form>();
 		long reportsSeen;
 		bool busy;
@@ -100,6 +103,7 @@ namespace TelmeLix.Example
 				}
 			}
 			pump.Tick += Pump_Tick;
+			actionTimer.Tick += Action_Tick;
 		}
 
 		/// <summary>Writes the configuration file where an installer would put it.</summary>
@@ -130,6 +134,7 @@ namespace TelmeLix.Example
 			WaitFor(() => Application.Inspectors.HasListeners, 30000);
 			Print($"TelmeLix started: Registration {AddIn.Registration}");
 			pump.Start();
+			actionTimer.Start();
 		}
 
 		public object GetService(Type serviceType) => serviceType == typeof(Application) ? Application : null;
@@ -178,6 +183,10 @@ namespace TelmeLix.Example
 				}
 			}
 			PrintReports();
+		}
+
+		private void Action_Tick(object sender, EventArgs e)
+		{
 			if (busy || !actions.TryDequeue(out var action))
 				return;
 			busy = true;
