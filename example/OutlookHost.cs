@@ -132,10 +132,13 @@ namespace TelmeLix.Example
 			Ribbon = entry.RequestRibbonExtensibility();
 			RibbonXml = Ribbon?.GetCustomUI("Microsoft.Outlook.Appointment");
 			WaitFor(() => Application.Inspectors.HasListeners, 30000);
-			Print($"TelmeLix started: Registration {AddIn.Registration}");
+			Print($"TelmeLix started: Registration {Registration}");
 			pump.Start();
 			actionTimer.Start();
 		}
+
+		// Error and Unregistered share 0, which Mono's flags ToString adds to every name.
+		string Registration => Enum.GetName(typeof(TelmeLix.Models.RegistrationEnum), AddIn.Registration);
 
 		public object GetService(Type serviceType) => serviceType == typeof(Application) ? Application : null;
 
@@ -325,7 +328,7 @@ namespace TelmeLix.Example
 				case "newmail":
 					Application.RaiseNewMail();
 					WaitFor(() => false, 500);
-					Print($"Registration {AddIn.Registration}");
+					Print($"Registration {Registration}");
 					break;
 				case "wait":
 					Settle(int.Parse(Arg(1)));
