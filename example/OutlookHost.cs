@@ -507,15 +507,17 @@ namespace TelmeLix.Example
 					{ "RoomFinder.Supertip", "Find a free time and an available room." }
 				});
 				RoomFinderBar = bars.Add(host.RoomFinderName, false);
-				Item.PropertyChange += name =>
-				{
-					host.Print($"PropertyChange {name} = {Describe(name)}");
-					if (name == "Start" || name == "End")
-						foreach (var form in pages.Values.Concat(new[] { Dialog }).Where(f => f != null))
-							form.Show(Item);
-				};
+				Item.PropertyChange += Item_PropertyChange;
 				Page.Show(Item);
 				Inspector = new Inspector(item, caption, bars, wordEditor ? new Microsoft.Office.Interop.Word.Document(item) : null);
+			}
+
+			private void Item_PropertyChange(string name)
+			{
+				host.Print($"PropertyChange {name} = {Describe(name)}");
+				if (name == "Start" || name == "End")
+					foreach (var form in pages.Values.Concat(new[] { Dialog }).Where(f => f != null))
+						form.Show(Item);
 			}
 
 			private string Describe(string name)
@@ -660,9 +662,11 @@ namespace TelmeLix.Example
 			/// <summary>Closing: WM_CLOSE to the inspector's window, then the inspector's Close event.</summary>
 			public void Close()
 			{
+				Item.LastCloseMode = null;
 				SendMessageW(Window, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
 				Inspector.Close(OlInspectorClose.olPromptForSave);
 				DestroyWindow(Window);
+				Item.PropertyChange -= Item_PropertyChange;
 				Open = false;
 				host.Print(Item.LastCloseMode == OlInspectorClose.olDiscard ? "closed: the add-in discarded the item" : "closed: the item is left to Outlook (prompt to save)");
 			}

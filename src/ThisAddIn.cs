@@ -85,18 +85,17 @@ namespace TelmeLix
             return LogEvent(ex, ElmahHandler.Severity.Error);
         }
 
-        public Task LogEvent(Exception exception, ElmahHandler.Severity severity)
+        public async Task LogEvent(Exception exception, ElmahHandler.Severity severity)
         {
             try
             {
-                return ElmahHandler.Log(elmahLogId, elmahApiKey, exception, severity);
+                await ElmahHandler.Log(elmahLogId, elmahApiKey, exception, severity);
             }
             catch (Exception ex)
             {
                 Trace.TraceError(ex.Message);
                 Trace.WriteLine(ex.StackTrace);
                 Trace.WriteLine(ex.ToString());
-                return Task.FromResult(true);
             }
         }
 
@@ -162,6 +161,7 @@ namespace TelmeLix
                 {
                     Log.TraceInformation("Loaded online configuration");
                     Settings = opts;
+                    Settings.Serial = serial;
                     return;
                 }
                 Log.TraceInformation("Did not find online configuration");

@@ -357,7 +357,7 @@ namespace TelmeLix.Appointment
                     AdjustDuration(true, true);
                     dragComplete = false;
                 }
-                else
+                else if (Appointment.Duration != deferredDuration + (30 - deferredDuration % 30))
                 {
                     deferredDuration = null;
                 }

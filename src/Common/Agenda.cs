@@ -58,6 +58,7 @@ namespace TelmeLix.Common
 		{
 			string filename = GetCachedFilename(productKey, type);
 
+			Directory.CreateDirectory(Path.GetDirectoryName(filename));
 			File.WriteAllBytes(filename, agenda);
 			return filename;
 		}

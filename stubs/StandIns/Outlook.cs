@@ -159,7 +159,7 @@ public class AppointmentItem
     public ItemProperties ItemProperties { get; }
     public UserProperties UserProperties { get; }
     public bool Saved { get; internal set; }
-    public OlInspectorClose? LastCloseMode { get; private set; }
+    public OlInspectorClose? LastCloseMode { get; set; }
 
     public void Close(OlInspectorClose SaveMode)
     {
