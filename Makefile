@@ -6,6 +6,7 @@ PORT ?= 8899
 export MONO_IOMAP := all
 export LANG := C
 export LC_ALL := C
+SHELL := /bin/bash
 
 .PHONY: all build native managed test run services stop-services clean
 
@@ -40,7 +41,9 @@ stop-services:
 test: build
 	bash stubs/WebServices/setup-ca.sh $(BIN)/certs
 	rm -rf $(BIN)/testhome && mkdir -p $(BIN)/testhome
-	cd $(BIN) && HOME=$(BIN)/testhome xvfb-run -a -s "-screen 0 1280x1024x24" ./OUTLOOK $(XUNIT) TelmeLix.Tests.dll -noshadow -noappdomain -parallel none $(TESTARGS)
+	cd $(BIN) && HOME=$(BIN)/testhome xvfb-run -a -s "-screen 0 1280x1024x24" ./OUTLOOK $(XUNIT) TelmeLix.Tests.dll -noshadow -noappdomain -parallel none $(TESTARGS) | tee $(BIN)/test.out; status=$${PIPESTATUS[0]}; \
+	sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' $(BIN)/test.out | \
+	  while read t e f s; do echo "$$((t - e - f - s)) passed, $$((e + f)) failed, $$s skipped"; done; exit $$status
 
 run: services
 	xvfb-run -a -s "-screen 0 1280x1024x24" $(BIN)/OUTLOOK $(BIN)/Example.exe --config example/telmelix.ini --reports $(BIN)/reports.log; $(MAKE) stop-services
