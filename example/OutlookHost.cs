@@ -45,7 +45,6 @@ namespace TelmeLix.Example
 		[DllImport("user32.dll")] internal static extern bool ShowWindow(IntPtr hWnd, int cmd);
 		[DllImport("user32.dll")] internal static extern IntPtr SetFocus(IntPtr hWnd);
 		[DllImport("user32.dll")] internal static extern bool IsWindowVisible(IntPtr hWnd);
-		[DllImport("user32.dll")] internal static extern bool IsWindow(IntPtr hWnd);
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr w, IntPtr l);
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr DefWindowProcW(IntPtr hWnd, int msg, IntPtr w, IntPtr l);
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern bool SetWindowTextW(IntPtr hWnd, string text);

@@ -15,7 +15,6 @@ namespace Microsoft.Office.Interop.Outlook;
 public enum OlMeetingStatus { olNonMeeting = 0, olMeeting = 1, olMeetingReceived = 3, olMeetingCanceled = 5, olMeetingReceivedAndCanceled = 7 }
 public enum OlInspectorClose { olSave = 0, olDiscard = 1, olPromptForSave = 2 }
 public enum OlUserPropertyType { olText = 1 }
-public enum OlItemType { olMailItem = 0, olAppointmentItem = 1 }
 
 public delegate void ApplicationEvents_11_OptionsPagesAddEventHandler(PropertyPages Pages);
 public delegate void ApplicationEvents_11_NewMailEventHandler();
@@ -32,21 +31,12 @@ public class Application
     public static int UILanguage { get; set; } = 1033; // the host's Outlook UI language
     public Inspectors Inspectors { get; } = new Inspectors();
     public LanguageSettings LanguageSettings { get; } = new LanguageSettings(UILanguage);
-    public bool HasQuit { get; private set; }
     public event Action Quitting;
     public event ApplicationEvents_11_OptionsPagesAddEventHandler OptionsPagesAdd;
     public event ApplicationEvents_11_NewMailEventHandler NewMail;
-    public void Quit() { HasQuit = true; Quitting?.Invoke(); }
+    public void Quit() => Quitting?.Invoke();
     public void RaiseOptionsPagesAdd(PropertyPages pages) => OptionsPagesAdd?.Invoke(pages);
     public void RaiseNewMail() => NewMail?.Invoke();
-
-    // A new appointment fills the next half-hour slot, as in Outlook's calendar.
-    public object CreateItem(OlItemType ItemType)
-    {
-        if (ItemType != OlItemType.olAppointmentItem) throw new ArgumentException("Only appointment items are made here", nameof(ItemType));
-        var now = DateTime.Now;
-        return new AppointmentItem(now.Date.AddMinutes((Math.Floor(now.TimeOfDay.TotalMinutes / 30) + 1) * 30), 30);
-    }
 }
 
 public class Inspectors : IEnumerable
@@ -124,7 +114,7 @@ public class AppointmentItem
         this.start = start; end = start.AddMinutes(duration);
         CreationTime = DateTime.Now;
         ItemProperties = new ItemProperties(this);
-        UserProperties = new UserProperties(this);
+        UserProperties = new UserProperties();
     }
 
     public event ItemEvents_10_PropertyChangeEventHandler PropertyChange;
@@ -158,7 +148,6 @@ public class AppointmentItem
     public DateTime CreationTime { get; set; }
     public ItemProperties ItemProperties { get; }
     public UserProperties UserProperties { get; }
-    public bool Saved { get; internal set; }
     public OlInspectorClose? LastCloseMode { get; set; }
 
     public void Close(OlInspectorClose SaveMode)
@@ -171,16 +160,13 @@ public class AppointmentItem
     {
         bool cancel = false;
         Write?.Invoke(ref cancel);
-        if (!cancel) Saved = true;
     }
 
     byte[] RtfBytes => rtf ?? Encoding.ASCII.GetBytes(Rtf.FromText(body));
 
     void Raise(bool changed, string name)
     {
-        if (!changed) return;
-        Saved = false;
-        PropertyChange?.Invoke(name);
+        if (changed) PropertyChange?.Invoke(name);
     }
 
     void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
@@ -245,9 +231,7 @@ public class UserProperty
 
 public class UserProperties
 {
-    readonly AppointmentItem item;
     readonly List<UserProperty> properties = new List<UserProperty>();
-    internal UserProperties(AppointmentItem item) => this.item = item;
     internal UserProperty Find(string name) => properties.Find(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
 
     public UserProperty Add(string Name, OlUserPropertyType Type, object AddToFolderFields, object DisplayFormat)
@@ -255,7 +239,6 @@ public class UserProperties
         var property = Find(Name);
         if (property != null) return property;
         properties.Add(property = new UserProperty(Name));
-        item.Saved = false;
         return property;
     }
 }
