@@ -46,7 +46,7 @@ test: build
 	  while read t e f s; do echo "$$((t - e - f - s)) passed, $$((e + f)) failed, $$s skipped"; done; exit $$status
 
 run: services
-	xvfb-run -a -s "-screen 0 1280x1024x24" $(BIN)/OUTLOOK $(BIN)/Example.exe --config example/telmelix.ini --reports $(BIN)/reports.log; $(MAKE) stop-services
+	$(if $(DISPLAY),,xvfb-run -a -s "-screen 0 1280x1024x24") $(BIN)/OUTLOOK $(BIN)/Example.exe --config example/telmelix.ini --reports $(BIN)/reports.log $(if $(OPEN),--open "$(OPEN)"); $(MAKE) stop-services
 
 clean:
 	rm -rf bin */obj stubs/*/obj

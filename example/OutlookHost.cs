@@ -103,6 +103,7 @@ namespace TelmeLix.Example
 			}
 			pump.Tick += Pump_Tick;
 			actionTimer.Tick += Action_Tick;
+			Application = new Application();
 		}
 
 		/// <summary>Writes the configuration file where an installer would put it.</summary>
@@ -121,7 +122,8 @@ namespace TelmeLix.Example
 				SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 			System.Windows.Forms.Application.AddMessageFilter(this);
 			System.Windows.Forms.Application.ThreadException += (s, e) => Print($"error: {e.Exception}");
-			Application = new Application();
+			// Reports of earlier runs are not printed.
+			reportsSeen = File.Exists(ReportLog) ? new FileInfo(ReportLog).Length : 0;
 			Application.Quitting += () => System.Windows.Forms.Application.ExitThread();
 			AddIn = new ThisAddIn(new Factory(), this);
 			var entry = (IEntryPoint)AddIn;
@@ -131,6 +133,8 @@ namespace TelmeLix.Example
 			Ribbon = entry.RequestRibbonExtensibility();
 			RibbonXml = Ribbon?.GetCustomUI("Microsoft.Outlook.Appointment");
 			WaitFor(() => Application.Inspectors.HasListeners, 30000);
+			// An item opened before the load: Outlook activates its window once the add-ins are loaded.
+			Current?.Inspector.Activate();
 			Print($"TelmeLix started: Registration {Registration}");
 			pump.Start();
 			actionTimer.Start();
@@ -347,7 +351,9 @@ namespace TelmeLix.Example
 			var host = new InspectorHost(this, item, $"Untitled - Appointment {++inspectorCount}", wordEditor);
 			Inspectors.Add(host);
 			Application.Inspectors.Open(host.Inspector);
-			host.Inspector.Activate();
+			// While Outlook is still starting (no add-in loaded yet), Load activates the window.
+			if (AddIn != null)
+				host.Inspector.Activate();
 		}
 
 		/// <summary>Calls the onAction callback that the ribbon XML names for the button, as Office does.</summary>
@@ -358,7 +364,7 @@ namespace TelmeLix.Example
 			Ribbon.GetType().GetMethod(callback).Invoke(Ribbon, new object[] { new RibbonControl((string)button.Attribute("id"), Current?.Inspector) });
 		}
 
-		/// <summary>Outlook's Options dialog, with the pages the add-in adds.</summary>
+		/// <summary>Outlook's Options dialog, with the pages the add-in adds; OK applies each page.</summary>
 		private void ShowOptionsDialog()
 		{
 			var pages = new PropertyPages();
@@ -373,8 +379,17 @@ namespace TelmeLix.Example
 					tab.Controls.Add(page);
 					tabs.TabPages.Add(tab);
 				}
+				var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };
+				var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
+				var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
+				buttons.Controls.AddRange(new Control[] { cancel, ok });
+				dialog.AcceptButton = ok;
+				dialog.CancelButton = cancel;
 				dialog.Controls.Add(tabs);
-				dialog.ShowDialog();
+				dialog.Controls.Add(buttons);
+				if (dialog.ShowDialog() == DialogResult.OK)
+					foreach (PropertyPage page in pages)
+						page.Apply();
 			}
 		}
 

@@ -15,8 +15,12 @@ namespace TelmeLix.Example
 			if (config >= 0)
 				OutlookHost.SetConfigurationFile(args[config + 1]);
 			var reports = Array.IndexOf(args, "--reports");
+			var open = Array.IndexOf(args, "--open");
 
 			var host = new OutlookHost(Console.Out) { ReportLog = reports >= 0 ? args[reports + 1] : null };
+			// --open "ACTION": an item already open when Outlook loads the add-in.
+			if (open >= 0)
+				host.Do(args[open + 1]);
 			host.Load();
 			host.Application.Quitting += () => Environment.Exit(0);
 			new Thread(() =>

@@ -161,7 +161,6 @@ namespace TelmeLix
                 {
                     Log.TraceInformation("Loaded online configuration");
                     Settings = opts;
-                    Settings.Serial = serial;
                     return;
                 }
                 Log.TraceInformation("Did not find online configuration");

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using MarkupConverter;
 using Microsoft.Win32;
 using TelmeLix.Common;
@@ -95,7 +97,12 @@ namespace TelmeLix.Tests
 			fixture.Call(() => fixture.Host.WaitFor(() => fixture.AddIn.Registration != RegistrationEnum.Error, 5000));
 			Assert.Equal(RegistrationEnum.Trial, fixture.AddIn.Registration);
 			Send("new appointment 09:00 30");
-			Assert.Contains("Purchase TelmeLix", HostFixture.Entries(fixture.Menu("end")));
+			var menu = fixture.Menu("end");
+			Form opened = null;
+			fixture.Host.DialogOpened = f => { opened = f; f.Close(); };
+			fixture.Call(() => { menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Purchase TelmeLix").PerformClick(); return 0; });
+			fixture.Host.DialogOpened = null;
+			Assert.Equal("Purchase", HostFixture.Field<string>(opened, "msgbox_text"));
 			Send("close");
 			Start(null);
 		}
@@ -226,6 +233,12 @@ namespace TelmeLix.Tests
 			Assert.Equal(Settings.MenuTypeEnum.Grouped, settings.MenuType);
 			Assert.Equal("Stand-up", Assert.Single(settings.CustomDurations).Name);
 			File.Delete(Cloud("settings", "over-key", "ini"));
+			// Offline the cache stands in for the download: the file's values stay under it.
+			file = new Settings { Time = 7, Interval = 15, RemoveFromBeginning = true };
+			settings = Load(file);
+			Assert.Same(file, settings);
+			Assert.Equal(new[] { 4, 15 }, new[] { settings.Time, settings.Interval });
+			Assert.True(settings.RemoveFromBeginning);
 			File.Delete(Cached("over-key", "ini"));
 			Assert.Null(Load(new Settings()));
 		}

@@ -37,6 +37,9 @@ namespace TelmeLix.Tests
 			Assert.Contains("times 09:00 - 09:25 (30 minutes)", shown);
 			Assert.Contains("text 80 high, list at 140 below it, 180 high", Send("roomfinder move"));
 			Assert.Contains("times 09:00 - 09:25 (25 minutes)", Send("roomfinder hide"));
+			// Shown again after a hide that kept its window: rounded again, and given back on the next hide.
+			Assert.Contains("times 09:00 - 09:25 (30 minutes)", Send("roomfinder show"));
+			Assert.Contains("times 09:00 - 09:25 (25 minutes)", Send("roomfinder hide"));
 			Send("roomfinder close");
 			Assert.Contains("times 09:00 - 09:25 (30 minutes)", Send("roomfinder show"));
 			Assert.Contains("saved; OMLSet set, duration 25", Send("save"));

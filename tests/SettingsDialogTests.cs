@@ -80,7 +80,7 @@ namespace TelmeLix.Tests
 				var button = f.Controls.Find("settingsButton", true).FirstOrDefault() as Button;
 				page = button?.Parent;
 				// Clicked from the Options dialog's own loop, as a user's click is.
-				f.BeginInvoke(new Action(() => { button?.PerformClick(); f.Close(); }));
+				f.BeginInvoke(new Action(() => { button?.PerformClick(); ((Button)f.AcceptButton).PerformClick(); }));
 			});
 			Assert.IsType<Options>(page);
 			Assert.IsType<OptionsView>(settings);

@@ -100,15 +100,15 @@ namespace TelmeLix.Common
         System.IO.Directory.CreateDirectory(folderPath);
         fileParser.WriteFile(filePath, iniData);
 
-        // Cloud values are applied over configFileSettings, which is changed in place; the cached
-        // path starts from fresh defaults instead.
+        // Cloud values, downloaded or cached, are applied over configFileSettings, which is
+        // changed in place.
         return FromIniData(iniData, configFileSettings);
       }
 
       if(System.IO.File.Exists(filePath))
       {
         iniData = fileParser.ReadFile(filePath);
-        return FromIniData(iniData);
+        return FromIniData(iniData, configFileSettings);
       }
 
       return null;

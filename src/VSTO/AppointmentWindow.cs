@@ -103,9 +103,9 @@ namespace TelmeLix.VSTO
 			}
 			var visible = RoomFinderVisible;
 
-		    // Nothing to do if the bar is missing, it stays hidden, or it is shown and already
+		    // Nothing to do if the bar is missing, it stays hidden, or it stays shown and is already
 		    // hooked.
-		    if (roomfinderBar == null || (!this.currentFinderVisibility && !visible) || (visible && this.finderWindow != null && this.finderWindow.Enabled))
+		    if (roomfinderBar == null || (!this.currentFinderVisibility && !visible) || (visible && this.currentFinderVisibility && this.finderWindow != null && this.finderWindow.Enabled))
 				return;
 
 		    if (visible)

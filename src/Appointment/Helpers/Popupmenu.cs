@@ -263,7 +263,15 @@ namespace TelmeLix.Appointment.Helpers
 
         private void PurchaseMenuClick(object sender, EventArgs e)
         {
-            MessageBox.Show(owner, "Purchase");
+            try
+            {
+                MessageBox.Show(owner, "Purchase");
+            }
+            catch (InvalidCastException)
+            {
+                // Mono can't take this owner, as in OptionsView.ShowDialog: shown without one.
+                MessageBox.Show("Purchase");
+            }
         }
 
         private void SettingsMenuClick(object sender, EventArgs e)
