@@ -217,12 +217,16 @@ namespace TelmeLix
                 Dispatcher.Invoke(action);
         }
         
+        // Held so the collection's wrapper, and with it the NewInspector handler, is not collected.
+        private Outlook.Inspectors inspectors;
+
         private async Task InitAddInManagement()
         {
              Application.OptionsPagesAdd += new Outlook.ApplicationEvents_11_OptionsPagesAddEventHandler(Application_OptionsPagesAdd);
              Application.NewMail += new Outlook.ApplicationEvents_11_NewMailEventHandler(Review);
              Windows = new List<AppointmentWindow>();
-             Application.Inspectors.NewInspector += Inspectors_NewInspector;
+             inspectors = Application.Inspectors;
+             inspectors.NewInspector += Inspectors_NewInspector;
         }
 
         private void Application_OptionsPagesAdd(Outlook.PropertyPages Pages)

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -54,6 +56,7 @@ namespace TelmeLix.Tests
 				Assert.DoesNotContain("PropertyChange", Do(kept, "close"));
 			fixture.Reload(Defaults + "RemoveFromBeginning=true");
 			Assert.Contains("times 09:05 - 09:30 (25 minutes)", Do("new appointment 09:00 30", "close"));
+			Assert.Contains("times 09:10 - 10:30 (80 minutes)", Do("new appointment 09:00 90", "close"));
 			fixture.Reload("");
 		}
 
@@ -102,8 +105,11 @@ namespace TelmeLix.Tests
 		{
 			fixture.Reload(Defaults);
 			Do("new appointment 09:00 30", "click end");
+			// Made transparent a second time, as a change of level does, the list stays layered.
+			var list = HostFixture.Field<HashSet<IntPtr>>(Popup, "endtimePopups").Single();
+			fixture.Call(() => { WinApi.Windows.SetWindowTransparency(list, 0); return 0; });
 			// The mouse going down in the menu takes the focus from Outlook's list, which closes.
-			Do("escape");
+			Assert.Contains("time list closed, alpha 0", Do("escape"));
 			var said = Pick("end", "Original");
 			Assert.Contains("time list shown, alpha 255", said);
 			Assert.False(Shown("end"));

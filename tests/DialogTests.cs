@@ -19,6 +19,9 @@ namespace TelmeLix.Tests
 		{
 			fixture.Reload("CloudSettings=false");
 			Send("new appointment 09:00 30");
+			// Another inspector closed first takes none of this one's handlers with it.
+			Send("new appointment 10:00 30");
+			Send("close");
 			Send("dialog recurrence");
 			var popups = fixture.Call(() => HostFixture.Field<IDictionary>(fixture.AddIn.Windows.Last(), "popups"));
 			var menu = fixture.Call(() => HostFixture.Field<ContextMenuStrip>(popups.Values.Cast<AppointmentPopup>().Single().popupmenu, "endtimeMenu"));

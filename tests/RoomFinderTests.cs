@@ -35,7 +35,7 @@ namespace TelmeLix.Tests
 			var shown = Send("roomfinder show");
 			Assert.Contains("Notice: The duration will be adjusted\", text 40 high, list at 60 below it, 260 high", shown);
 			Assert.Contains("times 09:00 - 09:25 (30 minutes)", shown);
-			Assert.Contains("text 80 high, list at 140 below it, 180 high", Send("roomfinder move"));
+			Assert.Contains("text 40 high, list at 60 below it, 260 high", Send("roomfinder move"));
 			Assert.Contains("times 09:00 - 09:25 (25 minutes)", Send("roomfinder hide"));
 			// Shown again after a hide that kept its window: rounded again, and given back on the next hide.
 			Assert.Contains("times 09:00 - 09:25 (30 minutes)", Send("roomfinder show"));

@@ -114,9 +114,26 @@ namespace TelmeLix.Tests
 				Assert.Null(ConfigurationFile());
 				Assert.Equal(5, fixture.AddIn.Settings.Time);
 				Assert.Equal(10, fixture.AddIn.Settings.Count);
+				// A machine-wide file is shown and cleared too, with no value of the user's to remove.
+				using (var machine = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LorreLia\Oml"))
+					machine.SetValue("configurationFile", fixture.ConfigFile);
+				// A failure shows a message box over the dialog: its text is kept and both are closed.
+				Form settings = null;
+				string failed = null;
+				Run("ribbon", f =>
+				{
+					if (settings != null) { failed = HostFixture.Field<string>(f, "msgbox_text"); f.Close(); settings.BeginInvoke(new Action(settings.Close)); return; }
+					settings = f;
+					Find<TextBox>(f, "configurationFileTextBox").Text = "";
+					f.BeginInvoke(new Action(Find<Button>(f, "okButton").PerformClick));
+				});
+				Assert.Null(failed);
+				Assert.Null(ConfigurationFile());
 			}
 			finally
 			{
+				using (var machine = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LorreLia\Oml"))
+					machine.DeleteValue("configurationFile", false);
 				OutlookHost.SetConfigurationFile(fixture.ConfigFile);
 				fixture.Reload("");
 			}

@@ -228,7 +228,8 @@ namespace TelmeLix.Appointment
 
             if (Settings.RemoveFromBeginning)
             {
-                Appointment.Start = Appointment.Start.AddMinutes(Settings.Time);
+                // The start moves by the same minutes that are cut from the duration below.
+                Appointment.Start = Appointment.Start.AddMinutes(Appointment.Duration <= Settings.Time2L ? Settings.Time : Settings.Time2);
             }
             // Short meetings up to Time2L lose Time minutes, longer ones lose Time2.
             if (Appointment.Duration <= Settings.Time2L)
@@ -365,7 +366,7 @@ namespace TelmeLix.Appointment
                 // so a deferred value set just before is not overwritten by the rounded one.
                 if (previousDuration != (deferredDuration ?? Appointment.Duration))
                 {
-                    previousDuration = Appointment.Duration;
+                    previousDuration = deferredDuration ?? Appointment.Duration;
                 }
                 previousDurationStarttime = Appointment.Start;
             }

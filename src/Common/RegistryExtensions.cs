@@ -34,8 +34,9 @@ namespace TelmeLix.Common
     {
       result = 0;
 
-      // GetValueKind throws if the value name does not exist under an open key.
-      var valuekind = key?.GetValueKind(name);
+      // GetValueKind throws if the value name does not exist under an open key, so it is asked
+      // only for a value that is there.
+      var valuekind = key?.GetValue(name) == null ? null : (RegistryValueKind?)key.GetValueKind(name);
       if (valuekind != null)
       {
         switch (valuekind)

@@ -40,14 +40,13 @@ namespace TelmeLix.Common
 
     public static void SetConfigurationFile(string filename)
     {
-      // Opening returns null if the key does not exist, and DeleteValue throws if the value is
-      // absent.
-      using (var optionsKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\LorreLia\Oml", true))
+      // The key is created if it does not exist, and an absent value is nothing to delete.
+      using (var optionsKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\LorreLia\Oml"))
       {
         if (string.IsNullOrWhiteSpace(filename))
         {
           // Unset
-          optionsKey.DeleteValue("configurationFile");
+          optionsKey.DeleteValue("configurationFile", false);
         }
         else
         {
@@ -117,7 +116,7 @@ namespace TelmeLix.Common
     public static async Task<Settings> LoadSettingsFromCloud(string productKey)
     {
       var iniData = await LoadIniDataFromCloud(productKey);
-      return FromIniData(iniData);
+      return iniData == null ? null : FromIniData(iniData);
     }
 
     private static bool TryParseUri(string uristring, out Uri uri)
@@ -277,8 +276,8 @@ namespace TelmeLix.Common
             foreach (var entry in val.Split('&'))
             {
               var parts = entry.Split(':');
-              // An entry without ':' but with a leading number makes parts[1] throw.
-              if (int.TryParse(parts[0], out var duration))
+              // An entry without ':' has no name and is skipped, like one without a leading number.
+              if (parts.Length > 1 && int.TryParse(parts[0], out var duration))
               {
                 list.Add(new Settings.SpecificDuration() { Name = Uri.UnescapeDataString(parts[1]), Duration = duration });
               }

@@ -21,6 +21,8 @@ namespace TelmeLix.Common
                     toolStrip = toolStrip
                 };
                 htData[toolStrip] = data;
+                // Every strip with data drops it when disposed, whichever extension added it.
+                toolStrip.Disposed += ButtonChanged_Disposed;
             }
         }
 
@@ -201,7 +203,6 @@ namespace TelmeLix.Common
 
             toolStrip.VisibleChanged += ButtonChanged_VisibleChanged;
             toolStrip.ForeColorChanged += ButtonChanged_ForeColorChanged;
-            toolStrip.Disposed += ButtonChanged_Disposed;
         }
 
         private static void ButtonChanged_Disposed(object sender, EventArgs e)
@@ -217,9 +218,9 @@ namespace TelmeLix.Common
                         i?.Dispose();
                     }
                     d.currentImages = null;
-                    Data _;
-                    htData.TryRemove(have, out _);
                 }
+                Data _;
+                htData.TryRemove(have, out _);
             }
         }
 

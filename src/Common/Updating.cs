@@ -121,7 +121,7 @@ namespace TelmeLix.Common
 
                 if (DialogResult.OK == mbResult)
                 {
-                    var p = new System.Diagnostics.Process();
+                    using var p = new System.Diagnostics.Process();
                     p.StartInfo.Arguments = " /S /I " + setupPath.AbsoluteUri;
                     p.StartInfo.FileName = VstoInstaller();
                     p.Start();

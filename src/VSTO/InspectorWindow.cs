@@ -56,9 +56,8 @@ namespace TelmeLix.VSTO
 
         void Inspector_Close()
         {
-            // This removes every UI Automation handler in the process, including the child-window
-            // close handlers added in Automation_WindowOpened.
-            Automation.RemoveAllEventHandlers();
+            // Only this window's handler is removed, so other inspectors keep theirs.
+            Automation.RemoveAutomationEventHandler(WindowPattern.WindowOpenedEvent, AutomationElement, Automation_WindowOpened);
             AutomationElement = null;
             // Detaching before Close is raised means WndProc sees no further messages for this
             // window.

@@ -23,6 +23,7 @@ namespace TelmeLix.VSTO
 		private readonly WindowInfo textBox;
 		private readonly WindowInfo listBox;
 		private readonly TimeListBox timeListBox;
+		private readonly int textHeight;
 		private Timer resizeTimer;
 
 		#region Events
@@ -50,6 +51,8 @@ namespace TelmeLix.VSTO
 			    this.timeListBox.ChangingTime += this.TimeListBox_ChangingTime;
 
 				var orgText = WindowApi.GetWindowText(this.textBox.Handle);
+				WindowApi.GetWindowRect(this.textBox.Handle, out var textRect);
+				this.textHeight = textRect.Height;
 				WindowApi.SetWindowText(this.textBox.Handle, orgText + "\nNotice: The duration will be adjusted");
 
 				this.AssignHandle(handle);
@@ -81,7 +84,12 @@ namespace TelmeLix.VSTO
 				// shrinks by the same amount, so its bottom edge stays put. For example, a 20 px
 				// text box becomes 40 px, and a list at y=100 with height 300 becomes y=140 with
 				// height 260.
-				int innerHeight = textSize.Height * 2;
+				int innerHeight = textHeight * 2;
+				// A move keeps that layout, so it is not applied a second time.
+				if (textSize.Height == innerHeight)
+				{
+					return;
+				}
 				WindowApi.SetWindowPos(textBox.Handle, IntPtr.Zero, 0, 
 					0, listSize.Width, innerHeight,
 					WindowApi.SetWindowPosEnum.SWP_NOMOVE | WindowApi.SetWindowPosEnum.SWP_NOZORDER);

@@ -18,8 +18,8 @@ namespace TelmeLix.WinApi
 		{
 			// we have to overwrite the style first
 			var wsStyle = WindowLong.GetWindowStyles(handle, WindowLongFlags.GWL_EXSTYLE);
-			// which in this case toggles WS_SYSMENU
-			var style = wsStyle ^ WindowStyles.WS_SYSMENU;
+			// which in this case sets WS_SYSMENU's bit, WS_EX_LAYERED among the extended styles
+			var style = wsStyle | WindowStyles.WS_SYSMENU;
 			WindowLong.SetWindowLongPtr(handle, WindowLongFlags.GWL_EXSTYLE, style);
 
 			// we only use the setting for transparency currently
@@ -116,12 +116,14 @@ namespace TelmeLix.WinApi
 		}
 
 		/// <summary>
-		/// Both messages are posted, so this returns before the target handles the click.
+		/// Both messages are posted, so this returns before the target handles the click. The
+		/// position goes in lParam, left in the low word and top in the high word.
 		/// </summary>
 		internal static void ClickWindow(IntPtr handle, Int32 top, Int32 left)
 		{
-			WindowApi.PostMessage(handle, WindowApi.WindowsMessages.WM_LBUTTONDOWN, (IntPtr)top, (IntPtr)left);
-			WindowApi.PostMessage(handle, WindowApi.WindowsMessages.WM_LBUTTONUP, (IntPtr)top, (IntPtr)left);
+			var position = (IntPtr)((top << 16) | (left & 0xFFFF));
+			WindowApi.PostMessage(handle, WindowApi.WindowsMessages.WM_LBUTTONDOWN, IntPtr.Zero, position);
+			WindowApi.PostMessage(handle, WindowApi.WindowsMessages.WM_LBUTTONUP, IntPtr.Zero, position);
 		}
 	}
 }

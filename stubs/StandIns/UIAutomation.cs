@@ -75,12 +75,8 @@ public static class Automation
         listeners.Add(new Listener { Event = eventId, Element = element, Scope = scope, Handler = eventHandler });
     }
 
-    public static void RemoveAllEventHandlers()
-    {
-        listeners.Clear();
-        if (hook != IntPtr.Zero) User32.UnhookWinEvent(hook);
-        hook = IntPtr.Zero;
-    }
+    public static void RemoveAutomationEventHandler(AutomationEvent eventId, AutomationElement element, AutomationEventHandler eventHandler) =>
+        listeners.RemoveAll(l => l.Event == eventId && l.Element.Handle == element.Handle && l.Handler == eventHandler);
 
     static void OnWinEvent(IntPtr hWinEventHook, uint eventType, IntPtr hwnd, int idObject, int idChild, uint idEventThread, uint dwmsEventTime)
     {
@@ -113,7 +109,6 @@ static class User32
     const string Dll = "user32.dll";
     internal delegate void WinEventProc(IntPtr hWinEventHook, uint eventType, IntPtr hwnd, int idObject, int idChild, uint idEventThread, uint dwmsEventTime);
     [DllImport(Dll, ExactSpelling = true)] internal static extern IntPtr SetWinEventHook(uint eventMin, uint eventMax, IntPtr hmodWinEventProc, WinEventProc lpfnWinEventProc, uint idProcess, uint idThread, uint dwFlags);
-    [DllImport(Dll, ExactSpelling = true)] internal static extern bool UnhookWinEvent(IntPtr hWinEventHook);
     [DllImport(Dll, ExactSpelling = true)] internal static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
     [DllImport(Dll, ExactSpelling = true)] internal static extern IntPtr GetParent(IntPtr hWnd);
     [DllImport(Dll, ExactSpelling = true)] internal static extern bool IsWindow(IntPtr hWnd);

@@ -1111,19 +1111,6 @@ EXPORT HWINEVENTHOOK SetWinEventHook(DWORD min, DWORD max, HMODULE mod, WINEVENT
     return (HWINEVENTHOOK)(uintptr_t)(HOOK_BASE + 1 + n);
 }
 
-EXPORT BOOL UnhookWinEvent(HWINEVENTHOOK hook)
-{
-    uintptr_t v = (uintptr_t)hook;
-    LOCK();
-    int ok = v > HOOK_BASE && v - HOOK_BASE - 1 < nhooks && hooks[v - HOOK_BASE - 1].live;
-    if (ok)
-        hooks[v - HOOK_BASE - 1].live = 0;
-    UNLOCK();
-    if (!ok)
-        SetLastError(ERROR_INVALID_HANDLE);
-    return ok;
-}
-
 /* ---- string resources ---- */
 
 /* max 0: *buf receives a read-only pointer to the string, which is not copied. */

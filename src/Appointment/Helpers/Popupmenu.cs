@@ -456,9 +456,9 @@ namespace TelmeLix.Appointment.Helpers
             // lines up with the button.
             Point p = new Point(rect.Right, rect.Bottom + 2);
             ToolStripDropDownDirection direction = ToolStripDropDownDirection.BelowLeft;
-            // If the menu would pass the screen height it opens above instead. For example, a
-            // bottom at 1000 plus a 300-high menu on a 1080-high screen opens at the button's top.
-            if (screen.Bounds.Height < rect.Bottom + menu.Height)
+            // If the menu would pass the screen's bottom edge it opens above instead. For example,
+            // a bottom at 1000 plus a 300-high menu on a 1080-high screen opens at the button's top.
+            if (screen.Bounds.Bottom < rect.Bottom + menu.Height)
             {
                 p.Y = rect.Top + 2;
                 direction = ToolStripDropDownDirection.AboveLeft;
@@ -513,8 +513,14 @@ namespace TelmeLix.Appointment.Helpers
         {
             if (!this.disposedValue)
             {
-                // Dispose only unsubscribes from the listener, and the finalizer does the same.
+                // Dispose unsubscribes from the listener and disposes the menus; the finalizer only
+                // unsubscribes.
                 StopListen();
+                if (disposing)
+                {
+                    starttimeMenu.Dispose();
+                    endtimeMenu.Dispose();
+                }
 
                 this.disposedValue = true;
             }

@@ -169,8 +169,9 @@ namespace TelmeLix.WinApi.Controls.ToolTip
       //Send messages for the tooltip to be added to the window tooltip list
       SendMessage(m_tool.Handle, TTM_ADDTOOL, 0, lpTempWnd);
       info = (TOOLINFO)Marshal.PtrToStructure(lpTempWnd, typeof(TOOLINFO));
-      // SendMessage returns only once the message is handled, so the block is no longer needed
-      // here.
+      // SendMessage returns only once the message is handled, so the block, and the text copy
+      // marshaling made in it, are no longer needed here.
+      Marshal.DestroyStructure(lpTempWnd, typeof(TOOLINFO));
       Marshal.FreeHGlobal(lpTempWnd);
 
       #endregion
