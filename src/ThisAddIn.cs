@@ -241,10 +241,10 @@ namespace TelmeLix
         void Inspectors_NewInspector(Outlook.Inspector Inspector)
         {
             var item = Inspector.CurrentItem;
-            var xtr = item as Outlook.AppointmentItem;
-            if (xtr != null)
+            var appointment = item as Outlook.AppointmentItem;
+            if (appointment != null)
             {
-                var wnd = new AppointmentWindow(xtr, Inspector);
+                var wnd = new AppointmentWindow(appointment, Inspector);
                 wnd.Close += Window_Close;
                 Windows.Add(wnd);
             }

@@ -211,19 +211,19 @@ namespace TelmeLix.Appointment
 
             if (Settings.Interval != 30)
             {
-                // Rebuilds the duration in Interval steps. With Interval 15 and duration 60, div
+                // Rebuilds the duration in Interval steps. With Interval 15 and duration 60, steps
                 // is floor(30/15)+1 = 3, so duration becomes 45 before the shortening.
-                int value = (previousDuration + remain) / Settings.Interval;
-                int val = Appointment.Duration / Settings.Interval;
-                int div = Appointment.Duration <= 30 ? 1 : (int)Math.Floor((double)(Appointment.Duration - 30) / Settings.Interval) + 1;
+                int previousSteps = (previousDuration + remain) / Settings.Interval;
+                int currentSteps = Appointment.Duration / Settings.Interval;
+                int steps = Appointment.Duration <= 30 ? 1 : (int)Math.Floor((double)(Appointment.Duration - 30) / Settings.Interval) + 1;
 
-                // When the user lengthened an item at the same start, div moves one step past the
+                // When the user lengthened an item at the same start, steps moves one past the
                 // previous length so the new length is not snapped back below it.
-                if (byUi && previousDurationStarttime == Appointment.Start && value >= div && value < val)
+                if (byUi && previousDurationStarttime == Appointment.Start && previousSteps >= steps && previousSteps < currentSteps)
                 {
-                    div = value + 1;
+                    steps = previousSteps + 1;
                 }
-                duration = div * Settings.Interval;
+                duration = steps * Settings.Interval;
             }
 
             if (Settings.RemoveFromBeginning)
@@ -290,7 +290,7 @@ namespace TelmeLix.Appointment
         private void PaintDeferredDuration(int duration)
         {
             IntPtr endTime = popupmenu.CurrentForm.EndTime;
-            var message = WindowApi.WindowsMessages.SETTEXT;
+            var message = WindowApi.WindowsMessages.WM_SETTEXT;
             var value = Appointment.Start;
             value = value.AddMinutes(duration);
             WindowApi.SendMessage(endTime, message, 0, value.ToShortTimeString());
@@ -321,7 +321,7 @@ namespace TelmeLix.Appointment
             }
         }
 
-        private void Scheduler_Dragcomplete(object sender, EventArgs e)
+        private void Scheduler_DragComplete(object sender, EventArgs e)
         {
             // Flags the next duration change as user-made; the 100 ms timer clears the flag if no
             // change follows.
@@ -422,7 +422,7 @@ namespace TelmeLix.Appointment
                         scheduler?.ReleaseHandle();
                         scheduler = null;
                         scheduler = new AppointmentScheduler(calControl.Handle);
-                        scheduler.Dragcomplete += Scheduler_Dragcomplete;
+                        scheduler.DragComplete += Scheduler_DragComplete;
                     }
                 }
                 return true;

@@ -58,9 +58,9 @@ namespace TelmeLix.Common
     /// </summary>
     public static string Md5(string text)
     {
-      var Text = Encoding.UTF8.GetBytes(text);
-      var vHash = DigestUtilities.CalculateDigest("md5", Text);
-      return String.Join(string.Empty, vHash.Select(x => x.ToString("x2")));
+      var bytes = Encoding.UTF8.GetBytes(text);
+      var hash = DigestUtilities.CalculateDigest("md5", bytes);
+      return String.Join(string.Empty, hash.Select(x => x.ToString("x2")));
     }
 
 

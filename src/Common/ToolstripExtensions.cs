@@ -22,7 +22,7 @@ namespace TelmeLix.Common
                 };
                 htData[toolStrip] = data;
                 // Every strip with data drops it when disposed, whichever extension added it.
-                toolStrip.Disposed += ButtonChanged_Disposed;
+                toolStrip.Disposed += ToolStrip_Disposed;
             }
         }
 
@@ -39,16 +39,16 @@ namespace TelmeLix.Common
             }
             foreach (WindowInfo wnd in items)
             {
-                var l = Control.FromHandle(wnd.Handle) as Label;
-                if (l != null)
+                var label = Control.FromHandle(wnd.Handle) as Label;
+                if (label != null)
                 {
                     if (d.UpButton == null)
                     {
-                        d.UpButton = l;
+                        d.UpButton = label;
                     }
                     else
                     {
-                        d.DownButton = l;
+                        d.DownButton = label;
                     }
                 }
             }
@@ -69,12 +69,12 @@ namespace TelmeLix.Common
 
         private static void ScrolledIntoView_VisibleChanged(object sender, EventArgs e)
         {
-            var have = sender as ToolStrip;
+            var toolStrip = sender as ToolStrip;
 
-            if (have != null && have.Visible)
+            if (toolStrip != null && toolStrip.Visible)
             {
-                var d = htData[have];
-                ScrollInternal?.Invoke(have, d.ScrolledToItem.Bounds.Top);
+                var d = htData[toolStrip];
+                ScrollInternal?.Invoke(toolStrip, d.ScrolledToItem.Bounds.Top);
             }
         }
 
@@ -98,40 +98,40 @@ namespace TelmeLix.Common
             public bool PreFilterMessage(ref Message m)
             {
                 const int WM_MOUSEWHEEL = 522;
-                const int WM_MOUSEACTIVATE = 512;
+                const int WM_MOUSEMOVE = 512;
 
-                if (m.Msg == WM_MOUSEACTIVATE && this.activeHwnd != m.HWnd)
+                if (m.Msg == WM_MOUSEMOVE && this.activeHwnd != m.HWnd)
                 {
                     this.activeHwnd = m.HWnd;
                     this.overToolstrip = Control.FromHandle(m.HWnd) as ToolStripDropDown;
                 }
                 else if (m.Msg == WM_MOUSEWHEEL)
                 {
-                    int wParam = unchecked((short)((uint)m.WParam.ToInt64() >> 16));
+                    int delta = unchecked((short)((uint)m.WParam.ToInt64() >> 16));
                     if (this.overToolstrip != null)
                     {
-                        this.handleDelta(this.overToolstrip, wParam);
+                        this.HandleDelta(this.overToolstrip, delta);
                     }
                     else
                     {
-                        this.handleDelta(this.data.toolStrip, wParam);
+                        this.HandleDelta(this.data.toolStrip, delta);
                     }
                     return true;
                 }
                 return false;
             }
 
-            private void handleDelta(ToolStrip ts, int delta)
+            private void HandleDelta(ToolStrip ts, int delta)
             {
                 if (ts.Items.Count == 0)
                 {
                     return;
                 }
-                var f = ts.Items[0];
-                var l = ts.Items[ts.Items.Count - 1];
-                if (l.Bounds.Bottom < ts.Height)
+                var first = ts.Items[0];
+                var last = ts.Items[ts.Items.Count - 1];
+                if (last.Bounds.Bottom < ts.Height)
                 {
-                    if (f.Bounds.Top > 0)
+                    if (first.Bounds.Top > 0)
                     {
                         return;
                     }
@@ -139,16 +139,16 @@ namespace TelmeLix.Common
                 delta /= -4;
                 if (delta < 0)
                 {
-                    if (f.Bounds.Top - delta > 9)
+                    if (first.Bounds.Top - delta > 9)
                     {
-                        delta = f.Bounds.Top - 9;
+                        delta = first.Bounds.Top - 9;
                     }
                 }
                 else if (delta > 0)
                 {
-                    if (delta > l.Bounds.Bottom - ts.Height + 9)
+                    if (delta > last.Bounds.Bottom - ts.Height + 9)
                     {
-                        delta = l.Bounds.Bottom - ts.Height + 9;
+                        delta = last.Bounds.Bottom - ts.Height + 9;
                     }
                 }
 
@@ -172,11 +172,11 @@ namespace TelmeLix.Common
 
         private static void ScrollWheel_VisibleChanged(object sender, EventArgs e)
         {
-            var have = sender as ToolStrip;
-            if (have != null)
+            var toolStrip = sender as ToolStrip;
+            if (toolStrip != null)
             {
-                var d = htData[have];
-                if (have.Visible && d.ScrollWheelHandler != null)
+                var d = htData[toolStrip];
+                if (toolStrip.Visible && d.ScrollWheelHandler != null)
                 {
                     Application.AddMessageFilter(d.ScrollWheelHandler);
                 }
@@ -205,12 +205,12 @@ namespace TelmeLix.Common
             toolStrip.ForeColorChanged += ButtonChanged_ForeColorChanged;
         }
 
-        private static void ButtonChanged_Disposed(object sender, EventArgs e)
+        private static void ToolStrip_Disposed(object sender, EventArgs e)
         {
-            var have = sender as ToolStrip;
-            if (have != null)
+            var toolStrip = sender as ToolStrip;
+            if (toolStrip != null)
             {
-                var d = htData[have];
+                var d = htData[toolStrip];
                 if (d != null && d.currentImages != null)
                 {
                     foreach (var i in d.currentImages)
@@ -219,17 +219,16 @@ namespace TelmeLix.Common
                     }
                     d.currentImages = null;
                 }
-                Data _;
-                htData.TryRemove(have, out _);
+                htData.TryRemove(toolStrip, out _);
             }
         }
 
         private static void ButtonChanged_ForeColorChanged(object sender, EventArgs e)
         {
-            var have = sender as ToolStrip;
-            if (have != null)
+            var toolStrip = sender as ToolStrip;
+            if (toolStrip != null)
             {
-                var d = htData[have];
+                var d = htData[toolStrip];
                 d.needsUpdate = true;
                 UpdateImages(d);
             }
@@ -237,10 +236,10 @@ namespace TelmeLix.Common
 
         private static void ButtonChanged_VisibleChanged(object sender, EventArgs e)
         {
-            var have = sender as ToolStrip;
-            if (have != null)
+            var toolStrip = sender as ToolStrip;
+            if (toolStrip != null)
             {
-                UpdateImages(htData[have]);
+                UpdateImages(htData[toolStrip]);
             }
         }
 

@@ -32,8 +32,8 @@ namespace TelmeLix.Common
                 trusted = true;
 
                 System.Diagnostics.Trace.TraceInformation("Was not trusted before");
-                var a = Assembly.GetExecutingAssembly();
-                CachePath = a.CodeBase.Substring(0, a.CodeBase.Length - Path.GetFileName(a.CodeBase).Length);
+                var assembly = Assembly.GetExecutingAssembly();
+                CachePath = assembly.CodeBase.Substring(0, assembly.CodeBase.Length - Path.GetFileName(assembly.CodeBase).Length);
 
                 CurrentDeployment = ApplicationDeployment.CurrentDeployment;
 

@@ -101,9 +101,9 @@ namespace TelmeLix.VSTO
         {
         }
 
-        private void Automation_WindowOpened(object s1, AutomationEventArgs e1)
+        private void Automation_WindowOpened(object sender, AutomationEventArgs e)
         {
-            AutomationElement source = s1 as AutomationElement;
+            AutomationElement source = sender as AutomationElement;
 
             string name = source.Current.Name;
             IntPtr handle = new IntPtr(source.Current.NativeWindowHandle);
@@ -114,7 +114,7 @@ namespace TelmeLix.VSTO
             // lambda keeps openArgs, so the StateObject set on open comes back on close.
             if (openArgs.TrackClose)
             {
-                Automation.AddAutomationEventHandler(WindowPattern.WindowClosedEvent, source, TreeScope.Element, (object s2, AutomationEventArgs e2) =>
+                Automation.AddAutomationEventHandler(WindowPattern.WindowClosedEvent, source, TreeScope.Element, (object closedSender, AutomationEventArgs closedArgs) =>
                {
                    CloseChildWindow?.Invoke(this, new CloseSubWindowArgs(name, handle, openArgs.StateObject));
                });

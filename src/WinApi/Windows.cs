@@ -18,8 +18,8 @@ namespace TelmeLix.WinApi
 		{
 			// we have to overwrite the style first
 			var wsStyle = WindowLong.GetWindowStyles(handle, WindowLongFlags.GWL_EXSTYLE);
-			// which in this case sets WS_SYSMENU's bit, WS_EX_LAYERED among the extended styles
-			var style = wsStyle | WindowStyles.WS_SYSMENU;
+			// which in this case sets WS_EX_LAYERED
+			var style = wsStyle | WindowStyles.WS_EX_LAYERED;
 			WindowLong.SetWindowLongPtr(handle, WindowLongFlags.GWL_EXSTYLE, style);
 
 			// we only use the setting for transparency currently

@@ -60,7 +60,7 @@ namespace TelmeLix.Appointment.Helpers
 
         private static void WriteTime(IntPtr timeBox, DateTime time)
         {
-            WindowApi.SendMessage(timeBox, WindowApi.WindowsMessages.SETTEXT, 0, time.ToShortTimeString());
+            WindowApi.SendMessage(timeBox, WindowApi.WindowsMessages.WM_SETTEXT, 0, time.ToShortTimeString());
         }
 
         /// <summary>

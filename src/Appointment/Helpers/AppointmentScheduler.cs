@@ -15,7 +15,7 @@ namespace TelmeLix.Appointment.Helpers
         /// <summary>
         /// Raised when the mouse button is released over the grid, which ends a drag.
         /// </summary>
-        public event EventHandler Dragcomplete;
+        public event EventHandler DragComplete;
 
         public AppointmentScheduler(IntPtr handle)
         {
@@ -28,7 +28,7 @@ namespace TelmeLix.Appointment.Helpers
             {
                 if (m.Msg == WindowApi.WindowsMessages.WM_LBUTTONUP)
                 {
-                    Dragcomplete?.Invoke(this, EventArgs.Empty);
+                    DragComplete?.Invoke(this, EventArgs.Empty);
                 }
             }
             catch (Exception ex)

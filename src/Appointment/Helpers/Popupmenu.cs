@@ -276,8 +276,8 @@ namespace TelmeLix.Appointment.Helpers
 
         private void SettingsMenuClick(object sender, EventArgs e)
         {
-            var x = new OptionsView();
-            x.ShowDialog(owner);
+            var settingsWindow = new OptionsView();
+            settingsWindow.ShowDialog(owner);
         }
 
         private void OriginalMenuClick(object sender, EventArgs e)
@@ -285,7 +285,7 @@ namespace TelmeLix.Appointment.Helpers
             if (sender is ToolStripMenuItem menu)
             {
                 var parent = menu.GetCurrentParent().Tag;
-                if (parent is IntPtr sender2)
+                if (parent is IntPtr originalPopup)
                 {
                     var menuData1 = menu.Tag;
                     if (menuData1 is MenuType menuData)
@@ -293,7 +293,7 @@ namespace TelmeLix.Appointment.Helpers
                         // Original restores full opacity on the native popup whose handle ShowMenu
                         // stored in the menu's Tag. The flag then lets the listener pass the next
                         // show through before the button is clicked again.
-                        Windows.SetWindowTransparency(sender2, 255);
+                        Windows.SetWindowTransparency(originalPopup, 255);
                         manualShow = true;
                         if (menuData == MenuType.Start)
                         {
@@ -312,8 +312,7 @@ namespace TelmeLix.Appointment.Helpers
         {
             try
             {
-                IntPtr sender2 = e.Handle;
-                if (!sender2.Equals(IntPtr.Zero))
+                if (!e.Handle.Equals(IntPtr.Zero))
                 {
                     // Any focus change drops pending openers first, so a popup shown later is only
                     // tied to the button focused just before it.
@@ -328,9 +327,9 @@ namespace TelmeLix.Appointment.Helpers
                             startPopupSender = IntPtr.Zero;
                         }
                     }
-                    if (e.Event == SystemEvents.ObjectFocus && (endtimeButtons.Contains(e.Handle) || sender2 == CurrentForm?.DurationButton))
+                    if (e.Event == SystemEvents.ObjectFocus && (endtimeButtons.Contains(e.Handle) || e.Handle == CurrentForm?.DurationButton))
                     {
-                        Trace.TraceInformation("Begin open end time menu: {0}", sender2.ToInt64());
+                        Trace.TraceInformation("Begin open end time menu: {0}", e.Handle.ToInt64());
                         endPopupSender = e.Handle;
                     }
                     else if (e.Event == SystemEvents.ObjectShow && (endPopupSender != IntPtr.Zero || endtimePopups.Contains(e.Handle)))
@@ -382,7 +381,7 @@ namespace TelmeLix.Appointment.Helpers
                     }
                     else if (Settings.RemoveFromBeginning && e.Event == SystemEvents.ObjectFocus && starttimeButtons.Contains(e.Handle))
                     {
-                        Trace.TraceInformation("Begin open start time menu: {0}", sender2.ToInt64());
+                        Trace.TraceInformation("Begin open start time menu: {0}", e.Handle.ToInt64());
                         startPopupSender = e.Handle;
                     }
                     else if (Settings.RemoveFromBeginning && e.Event == SystemEvents.ObjectShow && (startPopupSender != IntPtr.Zero || starttimePopups.Contains(e.Handle)))

@@ -34,7 +34,7 @@ namespace TelmeLix.WinApi.Imports
 		{
 			public const int WM_MOVE = 0x0003;
 			public const int WM_SIZE = 0x0005;
-			public const int SETTEXT = 0x000C;
+			public const int WM_SETTEXT = 0x000C;
 			public const int WM_NCDESTROY = 0x0082;
 			public const int WM_KEYDOWN = 0x0100;
 			public const int WM_LBUTTONDOWN = 0x0201;
@@ -75,7 +75,7 @@ namespace TelmeLix.WinApi.Imports
 		private static extern IntPtr SendMessage(IntPtr hWnd, int Msg, IntPtr wParam, string lParam);
 
 		/// <summary>
-		/// Sends a message whose lParam is a string, e.g. SETTEXT; wParam is widened to the native
+		/// Sends a message whose lParam is a string, e.g. WM_SETTEXT; wParam is widened to the native
 		/// WPARAM.
 		/// </summary>
 		public static IntPtr SendMessage(IntPtr hWnd, int Msg, int wParam, string lParam)

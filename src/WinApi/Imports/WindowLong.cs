@@ -11,7 +11,7 @@ namespace TelmeLix.WinApi.Imports
 	[Flags]
 	internal enum WindowStyles : uint
 	{
-		WS_SYSMENU = 0x80000
+		WS_EX_LAYERED = 0x80000
 	}
 
 	/// <summary>

@@ -133,13 +133,13 @@ namespace TelmeLix.WinApi.Controls.ToolTip
       m_displayText = tipText;
       #region Create ToolTipWindow
 
-      CreateParams Params = new CreateParams();
-      Params.ClassName = TOOLTIPS_CLASS;
+      CreateParams createParams = new CreateParams();
+      createParams.ClassName = TOOLTIPS_CLASS;
       // TTS_NOPREFIX keeps ampersands in the text as shown.
-      Params.Style = TTS_ALWAYSTIP | WS_POPUP | TTS_NOPREFIX | TTS_BALLOON;
+      createParams.Style = TTS_ALWAYSTIP | WS_POPUP | TTS_NOPREFIX | TTS_BALLOON;
       // The target window owns the tip, which keeps it above that window.
-      Params.Parent = handle; //for alwaystop
-      m_tool.CreateHandle(Params);
+      createParams.Parent = handle; //for alwaystop
+      m_tool.CreateHandle(createParams);
       //Make sure the tooltip appears on top
       SetWindowPos(m_tool.Handle, HWND_TOPMOST, 0, 0, 0, 0,
             SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE);
@@ -160,19 +160,19 @@ namespace TelmeLix.WinApi.Controls.ToolTip
       // this only lines up because a client rectangle always starts at 0,0.
       GetClientRect(handle, ref info.rect);
 
-      //Assign toolvwnd to unmanaged window memory
-      IntPtr lpTempWnd =
+      //Assign the tool info to unmanaged memory
+      IntPtr lpToolInfo =
         Marshal.AllocHGlobal(Marshal.SizeOf(info));
       // false because the block is freshly allocated and holds no earlier structure to release.
-      Marshal.StructureToPtr(info, lpTempWnd, false);
+      Marshal.StructureToPtr(info, lpToolInfo, false);
 
       //Send messages for the tooltip to be added to the window tooltip list
-      SendMessage(m_tool.Handle, TTM_ADDTOOL, 0, lpTempWnd);
-      info = (TOOLINFO)Marshal.PtrToStructure(lpTempWnd, typeof(TOOLINFO));
+      SendMessage(m_tool.Handle, TTM_ADDTOOL, 0, lpToolInfo);
+      info = (TOOLINFO)Marshal.PtrToStructure(lpToolInfo, typeof(TOOLINFO));
       // SendMessage returns only once the message is handled, so the block, and the text copy
       // marshaling made in it, are no longer needed here.
-      Marshal.DestroyStructure(lpTempWnd, typeof(TOOLINFO));
-      Marshal.FreeHGlobal(lpTempWnd);
+      Marshal.DestroyStructure(lpToolInfo, typeof(TOOLINFO));
+      Marshal.FreeHGlobal(lpToolInfo);
 
       #endregion
       #region Sort out attributes
