@@ -131,7 +131,7 @@ namespace TelmeLix.Appointment
                     var agenda = await Agenda.GetAgenda(Settings);
                     if (agenda != null)
                     {
-                        Trace.TraceInformation($"Loaded agenda information");
+                        Trace.TraceInformation("Loaded agenda information");
                         if (agenda.Type != AgendaType.Txt)
                         {
                             Trace.TraceInformation($" - is {agenda.Type}");
@@ -139,7 +139,7 @@ namespace TelmeLix.Appointment
                             {
                                 if (Inspector.IsWordMail())
                                 {
-                                    Trace.TraceInformation($" - is wordeditor");
+                                    Trace.TraceInformation(" - is wordeditor");
                                     Document doc = Inspector.WordEditor;
                                     Range range = doc.Paragraphs.First.Range;
                                     // Word-based editors take the agenda file at the first
@@ -254,8 +254,7 @@ namespace TelmeLix.Appointment
         {
             if (sender is ToolStripMenuItem item)
             {
-                var value = (int)item.Tag;
-                SetDuration(value);
+                SetDuration((int)item.Tag);
             }
         }
 
@@ -290,10 +289,7 @@ namespace TelmeLix.Appointment
         private void PaintDeferredDuration(int duration)
         {
             IntPtr endTime = popupmenu.CurrentForm.EndTime;
-            var message = WindowApi.WindowsMessages.WM_SETTEXT;
-            var value = Appointment.Start;
-            value = value.AddMinutes(duration);
-            WindowApi.SendMessage(endTime, message, 0, value.ToShortTimeString());
+            WindowApi.SendMessage(endTime, WindowApi.WindowsMessages.WM_SETTEXT, 0, Appointment.Start.AddMinutes(duration).ToShortTimeString());
         }
 
         private void Popup_Closed(object sender, EventArgs e)
@@ -420,7 +416,6 @@ namespace TelmeLix.Appointment
                     if (scheduler?.Handle != calControl.Handle)
                     {
                         scheduler?.ReleaseHandle();
-                        scheduler = null;
                         scheduler = new AppointmentScheduler(calControl.Handle);
                         scheduler.DragComplete += Scheduler_DragComplete;
                     }

@@ -14,43 +14,35 @@ namespace TelmeLix.Common
     /// </summary>
     public static string Sha1(string text)
     {
-      string result = null;
       using (var hash = new SHA1CryptoServiceProvider())
       {
-        result = GenerateHashString(hash, text);
+        return GenerateHashString(hash, text);
       }
-      return result;
     }
 
     public static string Sha256(string text)
     {
-      string result = null;
       using (var hash = new SHA256CryptoServiceProvider())
       {
-        result = GenerateHashString(hash, text);
+        return GenerateHashString(hash, text);
       }
-      return result;
     }
 
 
     public static string Sha384(string text)
     {
-      string result = null;
       using (var hash = new SHA384CryptoServiceProvider())
       {
-        result = GenerateHashString(hash, text);
+        return GenerateHashString(hash, text);
       }
-      return result;
     }
 
     public static string Sha512(string text)
     {
-      string result = null;
       using (var hash = new SHA512CryptoServiceProvider())
       {
-        result = GenerateHashString(hash, text);
+        return GenerateHashString(hash, text);
       }
-      return result;
     }
 
     /// <summary>
@@ -70,10 +62,8 @@ namespace TelmeLix.Common
       // ComputeHash's return value is ignored; the digest is read back from Hash afterwards.
       algo.ComputeHash(bytes);
 
-      var result = algo.Hash;
-
       // "x2" gives two lowercase hex digits per byte, so SHA-256 yields 64 characters.
-      return String.Join(string.Empty, result.Select(x => x.ToString("x2")));
+      return String.Join(string.Empty, algo.Hash.Select(x => x.ToString("x2")));
     }
   }
 }

@@ -188,13 +188,7 @@ namespace TelmeLix.Common
         {
           var parser = new IniDataParser();
           var contents = await httpResponse.Content.ReadAsStringAsync();
-          var data2 = parser.Parse(contents);
-
-          return data2;
-        }
-        else
-        {
-          var status = httpResponse.StatusCode;
+          return parser.Parse(contents);
         }
 
         return null;

@@ -33,13 +33,11 @@ namespace TelmeLix.Models
 		/// </summary>
 		public byte[] ToRtf()
 		{
-			string rtf;
 			switch (Type)
 			{
 				case AgendaType.Html:
 					// Content is read and the result written back as UTF-8.
-					rtf = HtmlToRtfConverter.ConvertHtmlToRtf(Encoding.UTF8.GetString(Content));
-					return Encoding.UTF8.GetBytes(rtf);
+					return Encoding.UTF8.GetBytes(HtmlToRtfConverter.ConvertHtmlToRtf(Encoding.UTF8.GetString(Content)));
 				case AgendaType.Txt:
 				case AgendaType.Rtf:
 					return Content;

@@ -284,11 +284,9 @@ namespace TelmeLix.Appointment.Helpers
         {
             if (sender is ToolStripMenuItem menu)
             {
-                var parent = menu.GetCurrentParent().Tag;
-                if (parent is IntPtr originalPopup)
+                if (menu.GetCurrentParent().Tag is IntPtr originalPopup)
                 {
-                    var menuData1 = menu.Tag;
-                    if (menuData1 is MenuType menuData)
+                    if (menu.Tag is MenuType menuData)
                     {
                         // Original restores full opacity on the native popup whose handle ShowMenu
                         // stored in the menu's Tag. The flag then lets the listener pass the next
