@@ -3,6 +3,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using TelmeLix.Appointment.Helpers;
+using TelmeLix.Appointment.Utilities;
 using TelmeLix.WinApi;
 using Xunit;
 
@@ -63,12 +64,12 @@ namespace TelmeLix.Tests
 			fixture.Host.Send("page Scheduling");
 			var inspector = fixture.Host.Current;
 			var children = fixture.Call(() => Windows.GetChildWindows(inspector.Window));
-			Assert.Equal(2, children.Count(c => c.ControlId == 4357));
-			Assert.Equal(inspector.Page.EndButton, Windows.FindControl(children, 4357).Handle);
-			Assert.Equal(inspector.Page.EndButton, Windows.FindControl(children, new[] { 4357, 1 }).Handle);
+			Assert.Equal(2, children.Count(c => c.ControlId == Formpages.EndTimeButton));
+			Assert.Equal(inspector.Page.EndButton, Windows.FindControl(children, Formpages.EndTimeButton).Handle);
+			Assert.Equal(inspector.Page.EndButton, Windows.FindControl(children, new[] { Formpages.EndTimeButton, 1 }).Handle);
 			fixture.Call(() => ShowWindow(inspector.Window, 0));
-			Assert.Null(Windows.FindControl(children, 4357));
-			Assert.Null(Windows.FindControl(children, new[] { 4357, 1 }));
+			Assert.Null(Windows.FindControl(children, Formpages.EndTimeButton));
+			Assert.Null(Windows.FindControl(children, new[] { Formpages.EndTimeButton, 1 }));
 			fixture.Call(() => ShowWindow(inspector.Window, 5));
 			fixture.Host.Send("close");
 		}

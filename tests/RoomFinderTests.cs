@@ -76,7 +76,7 @@ namespace TelmeLix.Tests
 			// On the grid a menu entry is set as it is, and the deferral is dropped.
 			Assert.Contains("(30 minutes)", Pick(30));
 			Assert.Null(Deferred());
-			// No job sends SetDeferredDuration an exact multiple: it would go up a whole half hour.
+			// Nothing sends SetDeferredDuration an exact multiple: it would go up a whole half hour.
 			fixture.Call(() => typeof(AppointmentWindow).GetMethod("SetDeferredDuration", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { 30 }));
 			Assert.Equal(60, fixture.Call(() => window.Appointment.Duration));
 			Assert.Equal(30, Deferred());
