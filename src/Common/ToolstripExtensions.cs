@@ -270,21 +270,21 @@ namespace TelmeLix.Common
             {
                 return null;
             }
-            var ch = isUp ? "t" : "u";
-            using (var f = new Font("Marlett", 20))
+            var glyph = isUp ? "t" : "u";
+            using (var font = new Font("Marlett", 20))
             {
-                var ds = TextRenderer.MeasureText(ch, f);
-                var last = button.Image;
-                button.Image = new Bitmap(ds.Width, ds.Height);
+                var size = TextRenderer.MeasureText(glyph, font);
+                var lastImage = button.Image;
+                button.Image = new Bitmap(size.Width, size.Height);
                 if (d.disposeLastImage)
                 {
-                    last.Dispose();
+                    lastImage.Dispose();
                 }
 
                 using (Graphics gr = Graphics.FromImage(button.Image))
                 using (var brush = new SolidBrush(d.toolStrip.ForeColor))
                 {
-                    gr.DrawString(ch, f, brush, 0.0f, 0.0f);
+                    gr.DrawString(glyph, font, brush, 0.0f, 0.0f);
                 }
                 button.AutoSize = true;
                 return button.Image;

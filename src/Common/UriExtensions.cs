@@ -10,12 +10,12 @@ namespace TelmeLix.Common
             {
                 return string.Empty;
             }
-            var up = uri.UserInfo.Split(':');
-            if (up.Length == 0)
+            var parts = uri.UserInfo.Split(':');
+            if (parts.Length == 0)
             {
                 return string.Empty;
             }
-            return up[0];
+            return parts[0];
         }
         public static string GetPassword(this Uri uri)
         {
@@ -23,12 +23,12 @@ namespace TelmeLix.Common
             {
                 return string.Empty;
             }
-            var up = uri.UserInfo.Split(':');
-            if (up.Length <= 1)
+            var parts = uri.UserInfo.Split(':');
+            if (parts.Length <= 1)
             {
                 return string.Empty;
             }
-            return up[1];
+            return parts[1];
         }
     }
 }

@@ -196,11 +196,11 @@ namespace TelmeLix.Appointment.Helpers
             var orderedEndTimes = endTimes.OrderBy(i => i.Item1);
             foreach (var endTimeData in orderedEndTimes)
             {
-                int et = endTimeData.Item1, duration = endTimeData.Item2;
+                int minutes = endTimeData.Item1, duration = endTimeData.Item2;
                 string tooltip = endTimeData.Item3;
                 // Grouping is decided on the later of step and shifted offset, but the item itself
                 // is placed at the shifted offset.
-                DateTime endTimeToSet = startTime.AddMinutes(Math.Max(duration, et));
+                DateTime endTimeToSet = startTime.AddMinutes(Math.Max(duration, minutes));
                 // A new group opens whenever an item passes the current group's end, and it spans
                 // MenuTypeGrouping hours from that item. Items must arrive ordered by Item1 for
                 // this to hold.
@@ -211,11 +211,11 @@ namespace TelmeLix.Appointment.Helpers
                     menu.Items.Add(groupMenuItem);
                     itemCollection = groupMenuItem.DropDownItems;
                 }
-                endTimeToSet = startTime.AddMinutes(et);
+                endTimeToSet = startTime.AddMinutes(minutes);
                 var menuitem = new ToolStripMenuItem(endTimeToSet.ToShortTimeString(), null, onTimeMenuClick)
                 {
-                    ShortcutKeyDisplayString = Settings.HideDuration ? "" : menuType == MenuType.End ? $"({et} minutes)" : STARTPADDING,
-                    Tag = et,
+                    ShortcutKeyDisplayString = Settings.HideDuration ? "" : menuType == MenuType.End ? $"({minutes} minutes)" : STARTPADDING,
+                    Tag = minutes,
                     ToolTipText = tooltip
                 };
                 // Only custom durations carry a name, so only they go to Specials.
