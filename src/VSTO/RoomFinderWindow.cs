@@ -77,8 +77,8 @@ namespace TelmeLix.VSTO
 			resizeTimer.Stop();
 			if (this.textBox != null && this.listBox != null)
 			{
-				WindowApi.GetWindowRect(textBox.Handle, out var textSize);
-				WindowApi.GetWindowRect(listBox.Handle, out var listSize);
+				WindowApi.GetWindowRect(textBox.Handle, out var textRect);
+				WindowApi.GetWindowRect(listBox.Handle, out var listRect);
 
 				// Height is doubled to fit the appended notice line. The list box moves down and
 				// shrinks by the same amount, so its bottom edge stays put. For example, a 20 px
@@ -86,21 +86,21 @@ namespace TelmeLix.VSTO
 				// height 260.
 				int innerHeight = textHeight * 2;
 				// A move keeps that layout, so it is not applied a second time.
-				if (textSize.Height == innerHeight)
+				if (textRect.Height == innerHeight)
 				{
 					return;
 				}
 				WindowApi.SetWindowPos(textBox.Handle, IntPtr.Zero, 0, 
-					0, listSize.Width, innerHeight,
+					0, listRect.Width, innerHeight,
 					WindowApi.SetWindowPosEnum.SWP_NOMOVE | WindowApi.SetWindowPosEnum.SWP_NOZORDER);
 
-				var listLocation = listSize.Location;
+				var listLocation = listRect.Location;
 				// GetWindowRect gives screen coordinates, but child positions are relative to the
 				// dialog's client area.
 				WindowApi.ScreenToClient(this.form.Handle, ref listLocation);
 
 				WindowApi.SetWindowPos(listBox.Handle, IntPtr.Zero, 
-					listLocation.X, listLocation.Y + innerHeight, listSize.Width, listSize.Height - innerHeight, 
+					listLocation.X, listLocation.Y + innerHeight, listRect.Width, listRect.Height - innerHeight, 
 					WindowApi.SetWindowPosEnum.SWP_NOACTIVATE | WindowApi.SetWindowPosEnum.SWP_NOZORDER);
 			}
 		}
